@@ -190,7 +190,7 @@ namespace LordsCape
 
         // the cape does not reach the renderer we patch at equip time - VisEquipment
         // renders a CLONE re-skinned at wear time (m_capeItemInstances). Watch it and
-        // unfold the clone's mesh once it exists. Probes the clone each
+        // unfold the linen clone's mesh once it exists. Probes the clone each
         // tick rather than trusting the return value.
         internal static IEnumerator FixWornCape(VisEquipment ve)
         {
@@ -211,9 +211,12 @@ namespace LordsCape
                             // the clone's mesh is its own instance, so it needs its own UV
                             // unfold; it is ALREADY skinned, so the bone weighting survives
                             var m = smr.sharedMesh;
-                            // HashSet.Add returns false for an id already seen, so each mesh
-                            // instance is unfolded at most once across all coroutines and frames.
-                            if (m == null || !_fixedMeshes.Add(m.GetInstanceID())) continue;
+                            // Only the linen cape, which wears our albedo, is unfolded; the mage
+                            // cape keeps its UVs. HashSet.Add returns false for an id already seen,
+                            // so each mesh instance is unfolded at most once across all coroutines
+                            // and frames.
+                            var mat = smr.sharedMaterial;
+                            if (m == null || mat == null || mat.GetTexture("_MainTex") != _albedo || !_fixedMeshes.Add(m.GetInstanceID())) continue;
                             Log.LogInfo($"worn cape mesh: '{m.name}' id={m.GetInstanceID()} verts={m.vertexCount} readable={m.isReadable}");
                             TryUnfold(m);
                         }

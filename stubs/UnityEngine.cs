@@ -62,6 +62,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Material sharedMaterial { get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; } }
     }
 
     public class MeshRenderer : Renderer { }

@@ -78,13 +78,18 @@ namespace LordsCape.Tests
         }
 
         [Fact]
-        public void Wearing_a_cape_unfolds_its_clone_once()
+        public void Wearing_a_cape_unfolds_the_linen_clone_once_and_leaves_the_mage_clone()
         {
             var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
             var ve = new GameObject("Player").AddComponent<VisEquipment>();
-            ve.SetCapeItem("CapeLinen");
-            var clone = ((List<GameObject>)AccessTools.Field(typeof(VisEquipment), "m_capeItemInstances").GetValue(ve))[0];
-            Assert.Equal(Cape(scene, "CapeLinen").sharedMesh.uv, clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh.uv);
+            Vector2[] Worn(string name)
+            {
+                ve.SetCapeItem(name);
+                var clone = ((List<GameObject>)AccessTools.Field(typeof(VisEquipment), "m_capeItemInstances").GetValue(ve))[0];
+                return clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh.uv;
+            }
+            Assert.Equal(Cape(scene, "CapeLinen").sharedMesh.uv, Worn("CapeLinen"));
+            Assert.Equal(ZNetScene.CapeMesh("CapeDeepNorthMage").uv, Worn("CapeDeepNorthMage"));
         }
 
         [Fact]
