@@ -194,7 +194,7 @@ namespace LordsCape
         // tick rather than trusting the return value.
         internal static IEnumerator FixWornCape(VisEquipment ve)
         {
-            var fi = HarmonyLib.AccessTools.Field(typeof(VisEquipment), "m_capeItemInstances");
+            var fi = AccessTools.Field(typeof(VisEquipment), "m_capeItemInstances");
             if (fi == null) { Log.LogWarning("m_capeItemInstances not found"); yield break; }
             float t = 0;
             // The clone may appear some frames after equip, so the list is polled every 0.25 s for
@@ -241,7 +241,7 @@ namespace LordsCape
             if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", albedo);
             if (mat.HasProperty("_Color"))   mat.SetColor("_Color", Color.white);
 
-            // HARDER: this shader has its own "styles" system that remaps colour.
+            // this shader has its own "styles" system that remaps colour.
             // _UseStyles/_Style made the mage cape render dark teal. Kill it.
             if (mat.HasProperty("_UseStyles")) mat.SetFloat("_UseStyles", 0f);
             if (mat.HasProperty("_Style"))     mat.SetFloat("_Style", 0f);
